@@ -1,7 +1,6 @@
 // Drives the form as a user does: it clicks its buttons and page links, and answers its dialogs.
 using System;
 using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;

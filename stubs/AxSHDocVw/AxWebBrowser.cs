@@ -44,17 +44,17 @@ namespace AxSHDocVw
 		public void Navigate(string _sURL)
 		{
 			lsHistory.Add(_sURL);
-			Show(_sURL);
+			ShowPage(_sURL);
 		}
 
 		public void GoBack()
 		{
 			if (lsHistory.Count < 2) return;
 			lsHistory.RemoveAt(lsHistory.Count - 1);
-			Show(lsHistory[lsHistory.Count - 1]);
+			ShowPage(lsHistory[lsHistory.Count - 1]);
 		}
 
-		private void Show(string _sURL)
+		private void ShowPage(string _sURL)
 		{
 			LocationURL = _sURL;
 			string sHtml = _sURL.StartsWith("file://") ? File.ReadAllText(_sURL.Substring(7)) : _sURL.Substring(_sURL.IndexOf(':') + 1);

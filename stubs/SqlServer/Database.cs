@@ -72,7 +72,7 @@ namespace SqlServer
 						break;
 					case "up_entrycontent":
 						DataTable dtContent = Table("sEntryText");
-						Entry eContent = lsEntries.Find(e => e.ixArchiveEntry == lParam("@ixArchiveEntry"));
+						Entry eContent = EntryOf(lParam("@ixArchiveEntry"));
 						if (eContent != null) dtContent.Rows.Add(string.Concat(eContent.lsChunks));
 						lsResults.Add(dtContent);
 						break;
@@ -144,9 +144,10 @@ namespace SqlServer
 
 		//------------------------------------------------------------------------
 		//----helpers
+		/// The entry, or null where there is none.
 		private Entry EntryOf(int _ixArchiveEntry)
 		{
-			return lsEntries.First(e => e.ixArchiveEntry == _ixArchiveEntry);
+			return lsEntries.Find(e => e.ixArchiveEntry == _ixArchiveEntry);
 		}
 
 		private static int PageCount(int _cnt, int _lPageUnit)
