@@ -266,8 +266,9 @@ namespace SqlServer
 					byte[] aValue = Encoding.Unicode.GetBytes(dr[col].ToString());
 					if (aynMax[col.Ordinal])
 					{
+						// an empty value has no chunk, since a zero-length chunk ends the value
 						w.Write((ulong)aValue.Length);
-						w.Write(aValue.Length);
+						if (aValue.Length > 0) w.Write(aValue.Length);
 						w.Write(aValue);
 						w.Write(0);
 					}
