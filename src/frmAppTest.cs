@@ -79,9 +79,10 @@ namespace pritaZa
             try
             {
 				string ss = asRunningDir+"\\DB_Attach.bat";
-                // Process.Start does not wait for the batch file. Any failure to start it or to
-                // query the database falls to RenderAppError, which disables the buttons.
+                // The database is queried only after the batch file has attached it. Any failure to
+                // start it or to query the database falls to RenderAppError, which disables the buttons.
                 Process p2 = Process.Start(ss);
+                p2.WaitForExit();
                 ixPage = Dal_MaxPageNum();
                 RenderEntryList(Dal_DtEntryList(ixPage));
             }
@@ -672,12 +673,11 @@ namespace pritaZa
 			string sURL = axWebBrowser.LocationURL.ToString();
 			string sFirstChar;
 			sFirstChar=sURL.Substring(0,1);//1=start
-			if("a" == sFirstChar)
+			int ixArchiveEntry;
+			// Links look like "about:v123": index 6 holds the action letter and the rest from
+			// index 7 is the number. The memo page is an about: page too, and is not a link.
+			if("a" == sFirstChar && Int32.TryParse(sURL.Substring(7), out ixArchiveEntry))
 			{
-				// Links look like "about:v123": index 6 holds the action letter and the rest from
-				// index 7 is the number. A suffix that is not numeric throws here, before any
-				// branch runs.
-				int ixArchiveEntry = System.Convert.ToInt32(sURL.Substring(7))   ; 
 				axWebBrowser.Visible = false;
 				if ("v" == sURL.Substring(6,1))
 				{

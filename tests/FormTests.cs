@@ -189,13 +189,16 @@ namespace Tests
 		}
 
 		[Fact]
-		public void EmptySearchShowsMemo()
+		public void EmptySearchShowsMemoAndRefreshesProgress()
 		{
 			FormDriver.Run(d =>
 			{
+				d.Add("apple");
+				Process.Start("DB_startindex.bat").WaitForExit();
 				d.Search("   ");
 				Assert.Contains("Easy and Fast", d.Page);
 				Assert.StartsWith("about:", d.Get<AxSHDocVw.AxWebBrowser>("axWebBrowser").LocationURL);
+				Assert.Equal("Indexed: 1", d.Get<Label>("lblIndexed").Text);
 			});
 		}
 	}
