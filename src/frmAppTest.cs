@@ -632,7 +632,7 @@ namespace pritaZa
                 s = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\DB_startindex.bat";
                 // The batch file runs without waiting, so the progress labels are not updated
                 // here.
-                Process p2 = Process.Start(s);
+                Process.Start(s);
             }
             catch (Exception e2) { MessageBox.Show(e2.Message); }
 
