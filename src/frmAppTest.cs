@@ -670,7 +670,7 @@ namespace pritaZa
 		//---handler of the about: links in the rendered pages
 		private void axWebBrowser_NavigateComplete2(object sender, AxSHDocVw.DWebBrowserEvents2_NavigateComplete2Event e)
 		{
-			string sURL = axWebBrowser.LocationURL.ToString();
+			string sURL = axWebBrowser.LocationURL;
 			string sFirstChar;
 			sFirstChar=sURL.Substring(0,1);//1=start
 			int ixArchiveEntry;
