@@ -903,9 +903,7 @@ namespace pritaZa
 		//
 		private string StringParse(string _sString)
 		{
-			string sOutput;
-			string sInput = _sString;
-			StringBuilder sb =new StringBuilder(sInput);
+			StringBuilder sb =new StringBuilder(_sString);
 			// Ampersands must be replaced first, or the entities added below would be escaped
 			// again ("<" would become "&amp;lt;").
 			sb.Replace("&","&amp;");
@@ -920,8 +918,7 @@ namespace pritaZa
 			sb.Replace("\t","&nbsp;&nbsp;&nbsp;");
 			// Trimming happens after replacement, so a leading tab, now "&nbsp;&nbsp;&nbsp;", is
 			// kept.
-			sOutput = sb.ToString().Trim();
-			return sOutput;
+			return sb.ToString().Trim();
 		}
 		//-------------------BEGIN
 		private void RefreshIndexProgress()
