@@ -420,7 +420,7 @@ namespace pritaZa
 		//
 		private string Dal_sEntryText(int _ixArchiveEntry)
 		{
-			string sE;
+			string sEntryText;
 			SqlConnection cnn = new SqlConnection ();
 			cnn.ConnectionString = asConn;
 			cnn.Open();
@@ -431,9 +431,9 @@ namespace pritaZa
 			cmd.Parameters.Add("@ixArchiveEntry",_ixArchiveEntry);
 			cmd.Parameters["@ixArchiveEntry"].Direction=ParameterDirection.Input;
 			// A missing row or a NULL value gives an empty string here.
-			sE = System.Convert.ToString(cmd.ExecuteScalar());
+			sEntryText = System.Convert.ToString(cmd.ExecuteScalar());
 			cnn.Close();
-            return sE;
+            return sEntryText;
 		}
 		//
 		private int Dal_IxEntryAdd()
