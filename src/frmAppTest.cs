@@ -157,8 +157,8 @@ namespace pritaZa
 			// 
 			// btnLnk
 			// 
-			this.btnLnk.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left) 
-				| System.Windows.Forms.AnchorStyles.Right)));
+			this.btnLnk.Anchor = ((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left) 
+				| System.Windows.Forms.AnchorStyles.Right);
 			this.btnLnk.Font = new System.Drawing.Font("Microsoft Sans Serif", 9F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((System.Byte)(0)));
 			this.btnLnk.Location = new System.Drawing.Point(9, 301);
 			this.btnLnk.Name = "btnLnk";
@@ -185,9 +185,9 @@ namespace pritaZa
 			// 
 			// txtSubmit
 			// 
-			this.txtSubmit.Anchor = ((System.Windows.Forms.AnchorStyles)((((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom) 
+			this.txtSubmit.Anchor = (((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom) 
 				| System.Windows.Forms.AnchorStyles.Left) 
-				| System.Windows.Forms.AnchorStyles.Right)));
+				| System.Windows.Forms.AnchorStyles.Right);
 			this.txtSubmit.Location = new System.Drawing.Point(5, 38);
 			this.txtSubmit.MaxLength = 300000;
 			this.txtSubmit.Multiline = true;
@@ -224,7 +224,7 @@ namespace pritaZa
 			// 
 			// btnIndex
 			// 
-			this.btnIndex.Anchor = (System.Windows.Forms.AnchorStyles)(System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left);
+			this.btnIndex.Anchor = (System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left);
 			this.btnIndex.Location = new System.Drawing.Point(65, 281);
 			this.btnIndex.Name = "btnIndex";
 			this.btnIndex.Size = new System.Drawing.Size(72, 19);
@@ -233,7 +233,7 @@ namespace pritaZa
 			// 
 			// panel1
 			// 
-			this.panel1.Anchor = (System.Windows.Forms.AnchorStyles)(System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left);
+			this.panel1.Anchor = (System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left);
 			this.panel1.BorderStyle = System.Windows.Forms.BorderStyle.Fixed3D;
 			this.panel1.Controls.Add(this.lblIndexed);
 			this.panel1.Controls.Add(this.lblTotal);
@@ -244,7 +244,7 @@ namespace pritaZa
 			// 
 			// lblIndexed
 			// 
-			this.lblIndexed.Anchor = (System.Windows.Forms.AnchorStyles)(System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left);
+			this.lblIndexed.Anchor = (System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left);
 			this.lblIndexed.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((System.Byte)(0)));
 			this.lblIndexed.Location = new System.Drawing.Point(9, 25);
 			this.lblIndexed.Name = "lblIndexed";
@@ -255,7 +255,7 @@ namespace pritaZa
 			// 
 			// lblTotal
 			// 
-			this.lblTotal.Anchor = (System.Windows.Forms.AnchorStyles)(System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left);
+			this.lblTotal.Anchor = (System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left);
 			this.lblTotal.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((System.Byte)(0)));
 			this.lblTotal.Location = new System.Drawing.Point(9, 8);
 			this.lblTotal.Name = "lblTotal";
@@ -266,7 +266,7 @@ namespace pritaZa
 			// 
 			// lblIndexing
 			// 
-			this.lblIndexing.Anchor = (System.Windows.Forms.AnchorStyles)(System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left);
+			this.lblIndexing.Anchor = (System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left);
 			this.lblIndexing.BorderStyle = System.Windows.Forms.BorderStyle.Fixed3D;
 			this.lblIndexing.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((System.Byte)(0)));
 			this.lblIndexing.Location = new System.Drawing.Point(65, 315);
@@ -286,9 +286,9 @@ namespace pritaZa
 			// 
 			// axWebBrowser
 			// 
-			this.axWebBrowser.Anchor = ((System.Windows.Forms.AnchorStyles)((((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom) 
+			this.axWebBrowser.Anchor = (((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom) 
 				| System.Windows.Forms.AnchorStyles.Left) 
-				| System.Windows.Forms.AnchorStyles.Right)));
+				| System.Windows.Forms.AnchorStyles.Right);
 			this.axWebBrowser.ContainingControl = this;
 			this.axWebBrowser.Enabled = true;
 			this.axWebBrowser.Location = new System.Drawing.Point(6, 38);
@@ -308,8 +308,8 @@ namespace pritaZa
 			// 
 			// txtSearch
 			// 
-			this.txtSearch.Anchor = (System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left) 
-				| System.Windows.Forms.AnchorStyles.Right));
+			this.txtSearch.Anchor = ((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left) 
+				| System.Windows.Forms.AnchorStyles.Right);
 			this.txtSearch.Location = new System.Drawing.Point(6, 14);
 			this.txtSearch.Name = "txtSearch";
 			this.txtSearch.Size = new System.Drawing.Size(177, 20);
